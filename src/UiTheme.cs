@@ -219,7 +219,7 @@ internal static class UiTheme
         GUI.DrawTexture(rect, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, color, 0f, radius);
     }
 
-    internal static void Outline(Rect rect, Color color, float width, float radius = 0f)
+    internal static void Outline(Rect rect, Color color, float width = 1f, float radius = 0f)
     {
         if (Event.current.type != EventType.Repaint) return;
         GUI.DrawTexture(rect, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, color, width, radius);
