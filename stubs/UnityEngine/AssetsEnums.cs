@@ -3,7 +3,6 @@ namespace UnityEngine;
 
 public enum HideFlags
 {
-    None = 0,
     HideAndDontSave = 61
 }
 
@@ -31,7 +30,6 @@ public enum FilterMode
 
 public enum ColorSpace
 {
-    Gamma = 0,
     Linear = 1
 }
 
@@ -56,7 +54,6 @@ public enum TextAnchor
 
 public enum TextClipping
 {
-    Overflow = 0,
     Clip = 1
 }
 

@@ -211,7 +211,8 @@ public sealed class Coroutine
     // Steps the innermost routine; a yielded IEnumerator runs nested until it ends, then its caller goes on.
     internal void Advance()
     {
-        if (Done || Time.time < _resumeAt || (_waitFor != null && !_waitFor.Done))
+        // A small tolerance keeps float sums of frame times from costing a frame.
+        if (Done || Time.time < _resumeAt - 1e-4f || (_waitFor != null && !_waitFor.Done))
         {
             return;
         }

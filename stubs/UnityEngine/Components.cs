@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (UnityEngine): components, the transform hierarchy, renderers, colliders, camera and light.
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
@@ -25,8 +24,6 @@ public class Component : Object
 
     public T GetComponent<T>() => _go.GetComponent<T>();
 
-    public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
-
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
 
     public T GetComponentInParent<T>() => _go.GetComponentInParent<T>();
@@ -47,77 +44,52 @@ public class Component : Object
     }
 }
 
-public sealed class Transform : Component, IEnumerable
+public sealed class Transform : Component
 {
-    [SerializeField] private Vector3 _localPosition;
-    [SerializeField] private Quaternion _localRotation = Quaternion.identity;
-    [SerializeField] private Vector3 _localScale = Vector3.one;
     internal Transform _parent;
     internal readonly List<Transform> _children = new List<Transform>();
 
-    public Vector3 localPosition
-    {
-        get => _localPosition;
-        set => _localPosition = value;
-    }
+    [field: SerializeField] public Vector3 localPosition { get; set; }
+    [field: SerializeField] public Quaternion localRotation { get; set; } = Quaternion.identity;
+    [field: SerializeField] public Vector3 localScale { get; set; } = Vector3.one;
 
-    public Quaternion localRotation
-    {
-        get => _localRotation;
-        set => _localRotation = value;
-    }
+    public Transform parent => _parent;
 
-    public Vector3 localScale
-    {
-        get => _localScale;
-        set => _localScale = value;
-    }
-
-    public Transform parent
-    {
-        get => _parent;
-        set => SetParent(value, true);
-    }
-
-    public Transform root => _parent == null ? this : _parent.root;
+    internal Transform root => _parent == null ? this : _parent.root;
 
     public Vector3 position
     {
-        get => _parent == null ? _localPosition : _parent.TransformPoint(_localPosition);
-        set => _localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
+        get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
+        set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
     }
 
     public Quaternion rotation
     {
-        get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
-        set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
+        get => _parent == null ? localRotation : _parent.rotation * localRotation;
+        set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
     }
 
-    public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
+    public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
     public Vector3 up => rotation * Vector3.up;
 
     public Vector3 forward => rotation * Vector3.forward;
 
-    public Vector3 right => rotation * Vector3.right;
-
     // Applying each local transform in turn from here up to the root is exact, whatever the scales.
     public Vector3 TransformPoint(Vector3 position)
     {
-        Vector3 p = _localPosition + _localRotation * Vector3.Scale(_localScale, position);
+        Vector3 p = localPosition + localRotation * Vector3.Scale(localScale, position);
         return _parent == null ? p : _parent.TransformPoint(p);
     }
 
     public Vector3 InverseTransformPoint(Vector3 position)
     {
-        Vector3 p = (_parent == null ? position : _parent.InverseTransformPoint(position)) - _localPosition;
-        p = Quaternion.Inverse(_localRotation) * p;
-        return new Vector3(Divide(p.x, _localScale.x), Divide(p.y, _localScale.y), Divide(p.z, _localScale.z));
+        Vector3 p = (_parent == null ? position : _parent.InverseTransformPoint(position)) - localPosition;
+        p = Quaternion.Inverse(localRotation) * p;
+        return new Vector3(Divide(p.x, localScale.x), Divide(p.y, localScale.y), Divide(p.z, localScale.z));
     }
 
     private static float Divide(float a, float b) => b == 0f ? 0f : a / b;
-
-    public void SetParent(Transform parent) => SetParent(parent, true);
 
     public void SetParent(Transform parent, bool worldPositionStays)
     {
@@ -150,7 +122,7 @@ public sealed class Transform : Component, IEnumerable
         position = p;
         rotation = r;
         Vector3 above = _parent == null ? Vector3.one : _parent.lossyScale;
-        _localScale = new Vector3(Divide(s.x, above.x), Divide(s.y, above.y), Divide(s.z, above.z));
+        localScale = new Vector3(Divide(s.x, above.x), Divide(s.y, above.y), Divide(s.z, above.z));
     }
 
     public Transform Find(string n) => _children.Find(child => child.name == n);
@@ -166,24 +138,15 @@ public sealed class Transform : Component, IEnumerable
         }
         return false;
     }
-
-    public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 }
 
 public class Renderer : Component
 {
-    [SerializeField] private bool _enabled = true;
     [SerializeField] private Material[] _materials = new Material[0];
-    [SerializeField] private ShadowCastingMode _shadowCastingMode = ShadowCastingMode.On;
-    [SerializeField] private bool _receiveShadows = true;
     private bool _ownMaterial;
     private MaterialPropertyBlock _block;
 
-    public bool enabled
-    {
-        get => _enabled;
-        set => _enabled = value;
-    }
+    [field: SerializeField] public bool enabled { get; set; } = true;
 
     public Material sharedMaterial
     {
@@ -195,11 +158,7 @@ public class Renderer : Component
         }
     }
 
-    public Material[] sharedMaterials
-    {
-        get => (Material[])_materials.Clone();
-        set => _materials = (Material[])value.Clone();
-    }
+    public Material[] sharedMaterials => (Material[])_materials.Clone();
 
     // The first use copies the shared material; this renderer keeps that copy from then on.
     public Material material
@@ -213,24 +172,10 @@ public class Renderer : Component
             }
             return sharedMaterial;
         }
-        set
-        {
-            sharedMaterial = value;
-            _ownMaterial = true;
-        }
     }
 
-    public ShadowCastingMode shadowCastingMode
-    {
-        get => _shadowCastingMode;
-        set => _shadowCastingMode = value;
-    }
-
-    public bool receiveShadows
-    {
-        get => _receiveShadows;
-        set => _receiveShadows = value;
-    }
+    [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+    [field: SerializeField] public bool receiveShadows { get; set; } = true;
 
     // World-space box: the mesh's bounds through the transform, or a point at the position.
     public Bounds bounds
@@ -286,98 +231,52 @@ public sealed class ParticleSystemRenderer : Renderer
 
 public sealed class MeshFilter : Component
 {
-    [SerializeField] private Mesh _mesh;
     private bool _ownMesh;
 
-    public Mesh sharedMesh
-    {
-        get => _mesh;
-        set => _mesh = value;
-    }
+    [field: SerializeField] public Mesh sharedMesh { get; set; }
 
     // The first use gives this filter its own copy of the mesh, kept from then on.
     public Mesh mesh
     {
         get
         {
-            if (!_ownMesh && _mesh != null)
+            if (!_ownMesh && sharedMesh != null)
             {
-                _mesh = _mesh.Clone();
+                sharedMesh = sharedMesh.Clone();
                 _ownMesh = true;
             }
-            return _mesh;
-        }
-        set
-        {
-            _mesh = value;
-            _ownMesh = true;
+            return sharedMesh;
         }
     }
 }
 
 public class Collider : Component
 {
-    [SerializeField] private bool _enabled = true;
-    [SerializeField] private bool _isTrigger;
-
-    public bool enabled
-    {
-        get => _enabled;
-        set => _enabled = value;
-    }
-
-    public bool isTrigger
-    {
-        get => _isTrigger;
-        set => _isTrigger = value;
-    }
+    [field: SerializeField] public bool enabled { get; set; } = true;
+    [field: SerializeField] public bool isTrigger { get; set; }
 }
 
 public sealed class BoxCollider : Collider
 {
-    [SerializeField] private Vector3 _center;
-    [SerializeField] private Vector3 _size = Vector3.one;
-
-    public Vector3 center
-    {
-        get => _center;
-        set => _center = value;
-    }
-
-    public Vector3 size
-    {
-        get => _size;
-        set => _size = value;
-    }
+    [field: SerializeField] public Vector3 center { get; set; }
+    [field: SerializeField] public Vector3 size { get; set; } = Vector3.one;
 }
 
 public sealed class MeshCollider : Collider
 {
-    [SerializeField] private Mesh _sharedMesh;
-    [SerializeField] private bool _convex;
-
-    public Mesh sharedMesh
-    {
-        get => _sharedMesh;
-        set => _sharedMesh = value;
-    }
-
-    public bool convex
-    {
-        get => _convex;
-        set => _convex = value;
-    }
+    [field: SerializeField] public Mesh sharedMesh { get; set; }
+    [field: SerializeField] public bool convex { get; set; }
 }
 
 public sealed class Camera : Behaviour
 {
-    public CameraClearFlags clearFlags;
-    public Color backgroundColor;
-    public int cullingMask = -1;
-    public float fieldOfView = 60f;
-    public RenderTexture targetTexture;
-    public float nearClipPlane = 0.3f;
-    public float farClipPlane = 1000f;
+    [field: SerializeField] public CameraClearFlags clearFlags { get; set; }
+    [field: SerializeField] public Color backgroundColor { get; set; }
+    [field: SerializeField] public int cullingMask { get; set; } = -1;
+    [field: SerializeField] public float fieldOfView { get; set; } = 60f;
+    [field: SerializeField] public RenderTexture targetTexture { get; set; }
+    [field: SerializeField] public float nearClipPlane { get; set; } = 0.3f;
+    [field: SerializeField] public float farClipPlane { get; set; } = 1000f;
 
     // The first enabled camera on an active object.
     public static Camera main
@@ -403,8 +302,8 @@ public sealed class Camera : Behaviour
 
 public sealed class Light : Behaviour
 {
-    public LightType type;
-    public float intensity = 1f;
-    public Color color = Color.white;
-    public int cullingMask = -1;
+    [field: SerializeField] public LightType type { get; set; }
+    [field: SerializeField] public float intensity { get; set; } = 1f;
+    [field: SerializeField] public Color color { get; set; } = Color.white;
+    [field: SerializeField] public int cullingMask { get; set; } = -1;
 }

@@ -61,13 +61,23 @@ public static class GUI
     }
 
     // Text drawn during Repaint is kept for Simulation.LastGui; buttons and fields are kept even when empty.
+    // The same text drawn again within 2 pixels (a drop shadow) is kept once, as the later draw.
     private static void Record(string kind, string text, Rect rect, bool focused = false)
     {
-        if (Drawn != null && Event.current.type == EventType.Repaint
-            && (kind == "button" || kind == "field" || !string.IsNullOrEmpty(text)))
+        if (Drawn == null || Event.current.type != EventType.Repaint
+            || (kind != "button" && kind != "field" && string.IsNullOrEmpty(text)))
         {
-            Drawn.Add(new GuiItem { Kind = kind, Text = text ?? string.Empty, Rect = ToScreen(rect), Focused = focused });
+            return;
         }
+
+        var item = new GuiItem { Kind = kind, Text = text ?? string.Empty, Rect = ToScreen(rect), Focused = focused };
+        GuiItem last = Drawn.Count > 0 ? Drawn[Drawn.Count - 1] : null;
+        if (last != null && last.Kind == kind && last.Text == item.Text
+            && Math.Abs(last.Rect.x - item.Rect.x) <= 2f && Math.Abs(last.Rect.y - item.Rect.y) <= 2f)
+        {
+            Drawn.RemoveAt(Drawn.Count - 1);
+        }
+        Drawn.Add(item);
     }
 
     public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("box", content.text, position);

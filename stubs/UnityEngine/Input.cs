@@ -66,7 +66,6 @@ public sealed class Event
 public static class Input
 {
     private static readonly HashSet<KeyCode> Pressed = new HashSet<KeyCode>();
-    private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
 
     // Screen pixels with the origin at the bottom left, as the engine gives them.
     public static Vector3 mousePosition { get; private set; }
@@ -74,8 +73,6 @@ public static class Input
     public static Vector2 mouseScrollDelta { get; private set; }
 
     public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
-
-    public static bool GetKey(KeyCode key) => Pressed.Contains(key) || Held.Contains(key);
 
     public static bool GetMouseButtonDown(int button) => Pressed.Contains(KeyCode.Mouse0 + button);
 
@@ -88,17 +85,12 @@ public static class Input
         float wheel = 0f;
         foreach (Event e in events)
         {
-            KeyCode key = e.type == EventType.MouseDown || e.type == EventType.MouseUp ? KeyCode.Mouse0 + e.button : e.keyCode;
+            KeyCode key = e.type == EventType.MouseDown ? KeyCode.Mouse0 + e.button : e.keyCode;
             switch (e.type)
             {
                 case EventType.KeyDown when key != KeyCode.None:
                 case EventType.MouseDown:
                     Pressed.Add(key);
-                    Held.Add(key);
-                    break;
-                case EventType.KeyUp:
-                case EventType.MouseUp:
-                    Held.Remove(key);
                     break;
                 case EventType.ScrollWheel:
                     wheel += e._delta.y;

@@ -12,8 +12,8 @@ public class Object
 {
     // Every object made, in creation order; destroyed ones are dropped when it is read.
     internal static readonly List<Object> Registry = new List<Object>();
-    // Destroy calls made during a frame (or with a delay), carried out at the end of a frame.
-    private static readonly List<(Object target, float time)> Pending = new List<(Object, float)>();
+    // Destroy calls made during a frame, carried out at its end.
+    private static readonly List<Object> Pending = new List<Object>();
     private static int _lastId;
 
     internal readonly int _id = ++_lastId;
@@ -56,18 +56,16 @@ public class Object
     }
 
     // Inside a frame the object goes at the frame's end, as in the engine; between frames at once.
-    public static void Destroy(Object obj) => Destroy(obj, 0f);
-
-    public static void Destroy(Object obj, float t)
+    public static void Destroy(Object obj)
     {
         if ((object)obj == null)
         {
             return;
         }
 
-        if (t > 0f || Simulation.InFrame)
+        if (Simulation.InFrame)
         {
-            Pending.Add((obj, Time.time + t));
+            Pending.Add(obj);
         }
         else
         {
@@ -85,9 +83,9 @@ public class Object
 
     internal static void FlushPending()
     {
-        List<(Object target, float time)> due = Pending.FindAll(p => p.time <= Time.time);
-        Pending.RemoveAll(p => p.time <= Time.time);
-        foreach ((Object target, float _) in due)
+        Object[] due = Pending.ToArray();
+        Pending.Clear();
+        foreach (Object target in due)
         {
             target.DestroyNow();
         }

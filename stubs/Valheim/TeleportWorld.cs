@@ -78,14 +78,19 @@ public class TeleportWorldTrigger : MonoBehaviour
         m_teleportWorld = GetComponentInParent<TeleportWorld>();
     }
 
-    // Fires once when the local player's body (feet + 1 m) enters the box; arriving by teleport does not fire.
+    // Fires once when the local player's body (feet + 1 m) enters the box; nothing counts while
+    // the player is being teleported.
     private void Update()
     {
         Player player = Player.m_localPlayer;
+        if (player != null && player.IsTeleporting())
+        {
+            return;
+        }
         BoxCollider box = GetComponent<BoxCollider>();
         bool inside = player != null && box != null && box.enabled
             && Contains(box, player.transform.position + Vector3.up);
-        if (inside && !m_inside && !player.IsTeleporting() && m_teleportWorld != null)
+        if (inside && !m_inside && m_teleportWorld != null)
         {
             m_teleportWorld.Teleport(player);
         }
