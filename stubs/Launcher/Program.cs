@@ -115,6 +115,11 @@ internal static class Program
                 Console.WriteLine("Removed piece " + a[0]);
                 return true;
             case "goto" when a.Length == 2 && Num(a[0], out float gx) && Num(a[1], out float gz):
+                // Nobody walks while being teleported.
+                while (player.IsTeleporting())
+                {
+                    Simulation.Step(0.02f);
+                }
                 player.transform.position = new Vector3(gx, 0f, gz);
                 Console.WriteLine("Walked to " + V(player.transform.position));
                 return true;
