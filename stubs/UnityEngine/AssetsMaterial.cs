@@ -75,7 +75,6 @@ public sealed class Material : Object
 
     public Texture mainTexture
     {
-        get => GetTexture(MainTex);
         set => SetTexture(MainTex, value);
     }
 
@@ -150,13 +149,11 @@ public sealed class MaterialPropertyBlock
         _vectors.Clear();
     }
 
-    public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
     public void SetColor(int nameID, Color value) => _colors[nameID] = value;
     public void SetVector(int nameID, Vector4 value) => _vectors[nameID] = value;
 
     // Unset values read as zero, so the effect on a renderer can be inspected.
     public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out Color value) ? value : default;
-    public Vector4 GetVector(int nameID) => _vectors.TryGetValue(nameID, out Vector4 value) ? value : default;
 
     // For Renderer.SetPropertyBlock / GetPropertyBlock, which copy values since callers reuse
     // and clear their block.

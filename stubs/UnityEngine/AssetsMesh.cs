@@ -17,17 +17,7 @@ public sealed class Mesh : Object
     public Bounds bounds { get; set; }
 
     // The arrays are copied in and out, as the engine does.
-    public Vector3[] vertices
-    {
-        get => (Vector3[])_vertices.Clone();
-        set => _vertices = (Vector3[])value.Clone();
-    }
-
-    public Vector3[] normals
-    {
-        get => (Vector3[])_normals.Clone();
-        set => _normals = (Vector3[])value.Clone();
-    }
+    public Vector3[] vertices => (Vector3[])_vertices.Clone();
 
     public Vector2[] uv
     {
@@ -37,15 +27,10 @@ public sealed class Mesh : Object
 
     public Color32[] colors32
     {
-        get => (Color32[])_colors32.Clone();
         set => _colors32 = (Color32[])value.Clone();
     }
 
-    public int[] triangles
-    {
-        get => (int[])_triangles.Clone();
-        set => SetTriangles(new List<int>(value), 0);
-    }
+    public int[] triangles => (int[])_triangles.Clone();
 
     public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
 

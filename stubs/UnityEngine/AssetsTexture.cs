@@ -189,14 +189,7 @@ public sealed class RenderTexture : Texture
 
 public sealed class Sprite : Object
 {
-    private Sprite(Texture2D texture)
-    {
-        this.texture = texture;
-    }
-
-    public Texture2D texture { get; }
-
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite(texture) { name = texture.name };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture.name };
 }
 
 public static class Graphics

@@ -67,9 +67,6 @@ public static class Input
 {
     private static readonly HashSet<KeyCode> Pressed = new HashSet<KeyCode>();
 
-    // Screen pixels with the origin at the bottom left, as the engine gives them.
-    public static Vector3 mousePosition { get; private set; }
-
     public static Vector2 mouseScrollDelta { get; private set; }
 
     public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
@@ -79,7 +76,7 @@ public static class Input
     public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? 0.1f * mouseScrollDelta.y : 0f;
 
     // The events queued since the last frame become this frame's input.
-    internal static void BeginFrame(Event[] events, Vector2 mouse)
+    internal static void BeginFrame(Event[] events)
     {
         Pressed.Clear();
         float wheel = 0f;
@@ -99,6 +96,5 @@ public static class Input
         }
 
         mouseScrollDelta = new Vector2(0f, wheel);
-        mousePosition = new Vector3(mouse.x, Screen.height - mouse.y, 0f);
     }
 }

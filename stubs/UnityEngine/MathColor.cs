@@ -57,7 +57,7 @@ public static class Mathf
     }
 }
 
-public struct Color : IEquatable<Color>
+public struct Color
 {
     public float r;
     public float g;
@@ -102,8 +102,8 @@ public struct Color : IEquatable<Color>
     }
 
     public static bool operator !=(Color a, Color b) => !(a == b);
-    public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-    public override bool Equals(object other) => other is Color c && Equals(c);
+    public override bool Equals(object other) =>
+        other is Color c && r.Equals(c.r) && g.Equals(c.g) && b.Equals(c.b) && a.Equals(c.a);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
 
     public override string ToString() =>

@@ -135,9 +135,8 @@ public struct Matrix4x4
     public float m00, m01, m02, m03;
     public float m10, m11, m12, m13;
     public float m20, m21, m22, m23;
-    public float m30, m31, m32, m33;
 
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f };
 
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
     {
@@ -148,8 +147,7 @@ public struct Matrix4x4
         {
             m00 = (1f - 2f * (yy + zz)) * s.x, m01 = 2f * (xy - wz) * s.y, m02 = 2f * (xz + wy) * s.z, m03 = pos.x,
             m10 = 2f * (xy + wz) * s.x, m11 = (1f - 2f * (xx + zz)) * s.y, m12 = 2f * (yz - wx) * s.z, m13 = pos.y,
-            m20 = 2f * (xz - wy) * s.x, m21 = 2f * (yz + wx) * s.y, m22 = (1f - 2f * (xx + yy)) * s.z, m23 = pos.z,
-            m33 = 1f
+            m20 = 2f * (xz - wy) * s.x, m21 = 2f * (yz + wx) * s.y, m22 = (1f - 2f * (xx + yy)) * s.z, m23 = pos.z
         };
     }
 
@@ -178,8 +176,7 @@ public struct Matrix4x4
             {
                 m00 = c00 * k, m01 = c01 * k, m02 = c02 * k,
                 m10 = c10 * k, m11 = c11 * k, m12 = c12 * k,
-                m20 = c20 * k, m21 = c21 * k, m22 = c22 * k,
-                m33 = 1f
+                m20 = c20 * k, m21 = c21 * k, m22 = c22 * k
             };
             Vector3 t = r.MultiplyPoint3x4(new Vector3(m03, m13, m23));
             r.m03 = -t.x;

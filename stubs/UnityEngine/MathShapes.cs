@@ -1,10 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): rectangles, GUI offsets and bounding boxes.
-using System;
-using System.Globalization;
-
 namespace UnityEngine;
 
-public struct Rect : IEquatable<Rect>
+public struct Rect
 {
     public float x;
     public float y;
@@ -36,16 +33,6 @@ public struct Rect : IEquatable<Rect>
 
     public bool Overlaps(Rect other) =>
         other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
-    public bool Equals(Rect other) =>
-        x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height);
-    public override bool Equals(object other) => other is Rect r && Equals(r);
-    public override int GetHashCode() => HashCode.Combine(x, y, width, height);
-
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture,
-        "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }
 
 public class RectOffset
@@ -75,11 +62,7 @@ public struct Bounds
     public Vector3 center { get; set; }
     public Vector3 extents { get; set; }
 
-    public Vector3 size
-    {
-        get => extents * 2f;
-        set => extents = value * 0.5f;
-    }
+    public Vector3 size => extents * 2f;
 
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;

@@ -43,8 +43,6 @@ public class Object
 
     public static bool operator !=(Object a, Object b) => !(a == b);
 
-    public static implicit operator bool(Object o) => o != null;
-
     public override bool Equals(object other) => other is Object o ? this == o : other == null && _destroyed;
 
     public override int GetHashCode() => _id;

@@ -21,7 +21,7 @@ public static partial class Simulation
         Queue.Clear();
         Vector2 mouseBefore = _frameMouse;
         _frameMouse = _mouse;
-        Input.BeginFrame(events, _mouse);
+        Input.BeginFrame(events);
         InFrame = true;
         try
         {

@@ -41,7 +41,6 @@ public class ItemDrop : MonoBehaviour
         [Serializable]
         public class SharedData
         {
-            public string m_name = "";
             public bool m_teleportable = true;
             public PieceTable m_buildPieces;
         }

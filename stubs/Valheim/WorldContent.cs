@@ -125,7 +125,6 @@ internal static class WorldContent
     private static ItemDrop Item(string name, bool teleportable)
     {
         var item = Child(s_holder, name, 12).AddComponent<ItemDrop>();
-        item.m_itemData.m_shared.m_name = name;
         item.m_itemData.m_shared.m_teleportable = teleportable;
         Items.Add(item.gameObject);
         return item;

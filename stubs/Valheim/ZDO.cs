@@ -67,8 +67,6 @@ public class ZDO
         m_strings[key] = value;
     }
 
-    public long GetOwner() => m_owner;
-
     public void SetOwner(long uid)
     {
         m_owner = uid;
