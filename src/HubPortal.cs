@@ -38,6 +38,9 @@ namespace MasterPortal
             }
         }
 
+        /// <summary>This portal in the directory; only asked once its names are known.</summary>
+        private PortalEntry Entry => PortalDirectory.Find(Zdo.m_uid);
+
         /// <summary>Names are matched trimmed and regardless of case.</summary>
         internal static string NetworkKey(string name) => (name ?? string.Empty).Trim().ToLowerInvariant();
 
@@ -133,7 +136,7 @@ namespace MasterPortal
                 return;
             }
 
-            var entry = Zdo != null ? PortalDirectory.Find(Zdo.m_uid) : null;
+            var entry = Entry;
             if (entry != null && !entry.Active)
             {
                 player.Message(MessageHud.MessageType.Center,
@@ -169,7 +172,7 @@ namespace MasterPortal
                 return PortalDirectory.GetMinors(key).Count > 0;
             }
 
-            var entry = PortalDirectory.Find(Zdo.m_uid);
+            var entry = Entry;
             return entry != null && entry.Active && PortalDirectory.FindMaster(key, Position) != null;
         }
 
@@ -213,7 +216,7 @@ namespace MasterPortal
                        (masters > 1 ? ", " + masters + " Masters share this name" : string.Empty);
             }
 
-            var entry = PortalDirectory.Find(Zdo.m_uid);
+            var entry = Entry;
             if (entry == null)
             {
                 return "Not in the portal list yet";
