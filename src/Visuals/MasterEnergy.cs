@@ -173,7 +173,7 @@ public class MasterEnergy : EnergyBase
         }
 
         // Orbs are shared out evenly among the flows, with at least one per flow. With 7 orbs and
-        // 3 flows this gives 2 per flow, and the spare orb is clamped onto the last flow below.
+        // 3 flows this gives 2 per flow, and the spare orb joins the two on the last flow below.
         int perFlow = Mathf.Max(1, m_orbs.Length / m_flowStarts.Length);
         bool visible = flow > 0.01f;
 
@@ -188,6 +188,8 @@ public class MasterEnergy : EnergyBase
             }
 
             int flowIndex = Mathf.Min(i / perFlow, m_flowStarts.Length - 1);
+            // The last flow also carries the spare orbs, so they are counted in its share.
+            int onFlow = flowIndex == m_flowStarts.Length - 1 ? m_orbs.Length - flowIndex * perFlow : perFlow;
             Vector3 from = m_flowStarts[flowIndex];
             // m_flowEnds is indexed like m_flowStarts, so it must be at least as long.
             Vector3 to = m_flowEnds[flowIndex];
@@ -197,7 +199,7 @@ public class MasterEnergy : EnergyBase
             // Each orb is offset by its share of its flow and each flow by 0.37, so orbs spread
             // along a path instead of bunching. Dividing by the travel length keeps the speed in
             // metres equal on short and long paths.
-            float phase = Mathf.Repeat(t * OrbSpeed / travel + (i % perFlow) / (float)perFlow + flowIndex * 0.37f, 1f);
+            float phase = Mathf.Repeat(t * OrbSpeed / travel + (i - flowIndex * perFlow) / (float)onFlow + flowIndex * 0.37f, 1f);
 
             orb.localPosition = Vector3.Lerp(from, to, phase);
 
