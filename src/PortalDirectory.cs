@@ -327,14 +327,14 @@ namespace MasterPortal
             int index = 0;
             // The iterative lookup spreads the search over several frames and returns true when it
             // is done.
-            while (!zdoMan.GetAllZDOsWithPrefabIterative("MasterPortal", masters, ref index))
+            while (!zdoMan.GetAllZDOsWithPrefabIterative(PortalFactory.MasterPrefabName, masters, ref index))
             {
                 yield return null;
             }
 
             var minors = new List<ZDO>();
             index = 0;
-            while (!zdoMan.GetAllZDOsWithPrefabIterative("MinorPortal", minors, ref index))
+            while (!zdoMan.GetAllZDOsWithPrefabIterative(PortalFactory.MinorPrefabName, minors, ref index))
             {
                 yield return null;
             }
@@ -363,8 +363,8 @@ namespace MasterPortal
         private static List<PortalEntry> BuildEntries(
             List<ZDO> masters, List<ZDO> minors)
         {
-            int masterHash = "MasterPortal".GetStableHashCode();
-            int minorHash = "MinorPortal".GetStableHashCode();
+            int masterHash = PortalFactory.MasterPrefabName.GetStableHashCode();
+            int minorHash = PortalFactory.MinorPrefabName.GetStableHashCode();
             var entries = new List<PortalEntry>();
 
             foreach (var zdo in masters.Concat(minors))

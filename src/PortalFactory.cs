@@ -131,7 +131,7 @@ namespace MasterPortal
             {
                 var piece = go != null ? go.GetComponent<Piece>() : null;
                 var icon = piece != null
-                    ? MasterPortal.Visuals.IconRenderer.Render(go, "MasterPortal_Model")
+                    ? MasterPortal.Visuals.IconRenderer.Render(go, MasterPortal.Visuals.PortalModels.ModelName)
                     : null;
                 if (icon != null)
                 {
