@@ -228,9 +228,9 @@ namespace MasterPortal
                 return;
             }
 
-            // The body starts MarkerHitRadius below the header divider, which leaves a small gap
-            // under it.
-            float bodyTop = rect.y + Pad + HeaderHeight + MarkerHitRadius;
+            // The body starts 18 pixels below the header, which leaves a small gap under its
+            // divider.
+            float bodyTop = rect.y + Pad + HeaderHeight + 18f;
             float bodyBottom = rect.yMax - Pad - FooterHeight - 12f;
             Vector2 mouse = Event.current.mousePosition;
             _mouseArea = Area.None;
@@ -377,7 +377,7 @@ namespace MasterPortal
         {
             // FitMinMeters, passed on to Fit, sets a smallest framing. It stops a network of
             // close-together portals from being zoomed in until it fills the map.
-            _map.Fit(_mapRect, _source.Position, System.Linq.Enumerable.Select<PortalEntry, Vector3>(_items, (PortalEntry item) => item.Position), FitMinMeters);
+            _map.Fit(_mapRect, _source.Position, _items.Select(item => item.Position), FitMinMeters);
         }
 
         /// <summary>
@@ -672,35 +672,35 @@ namespace MasterPortal
             }
         }
 
-        private void DrawTooltip(Vector2 p, PortalEntry item, Vector2 bounds)
+        private void DrawTooltip(Vector2 p, PortalEntry item, Vector2 mapSize)
         {
             string info = Describe(item);
             float width = Mathf.Max(UiTheme.Width(UiTheme.Tooltip, item.DisplayName), UiTheme.Width(UiTheme.TooltipInfo, info), 120f) + 28f;
             Rect rect = new Rect(p.x + Pad, p.y - 38f, width, 76f);
 
-            // Compared with bounds.x, the map width, the tooltip flips to the marker's left when
-            // it would run past the right edge.
-            if (rect.xMax > bounds.x - 8f)
+            // The tooltip flips to the marker's left when it would run past the map's right
+            // edge.
+            if (rect.xMax > mapSize.x - 8f)
             {
                 rect.x = p.x - Pad - width;
             }
 
             // The tooltip is kept at least 8 pixels inside the top and bottom of the map.
-            rect.y = Mathf.Clamp(rect.y, 8f, bounds.y - rect.height - 8f);
+            rect.y = Mathf.Clamp(rect.y, 8f, mapSize.y - rect.height - 8f);
             UiTheme.Fill(new Rect(rect.x + 2f, rect.y + 4f, rect.width, rect.height), new Color(0f, 0f, 0f, 0.35f), 9f);
             UiTheme.Fill(rect, new Color(0.08f, 0.07f, 0.065f, 0.96f), 9f);
             UiTheme.Outline(rect, UiTheme.Alpha(UiTheme.Energy, 0.8f), 1.5f, 9f);
             UiTheme.Fill(new Rect(rect.x + 1.5f, rect.y + 10f, 3f, rect.height - 20f), UiTheme.Energy, 1.5f);
 
             UiTheme.DrawLabel(new Rect(rect.x + 14f, rect.y + 8f, width - 20f, 24f), item.DisplayName, UiTheme.Tooltip, UiTheme.Text);
-            UiTheme.DrawLabel(new Rect(rect.x + 14f, rect.y + 29f, width - 20f, Pad), info, UiTheme.TooltipInfo, UiTheme.Muted);
-            UiTheme.DrawLabel(new Rect(rect.x + 14f, rect.y + 48f, width - 20f, Pad), "Click to travel", UiTheme.TooltipInfo, UiTheme.Energy);
+            UiTheme.DrawLabel(new Rect(rect.x + 14f, rect.y + 29f, width - 20f, 22f), info, UiTheme.TooltipInfo, UiTheme.Muted);
+            UiTheme.DrawLabel(new Rect(rect.x + 14f, rect.y + 48f, width - 20f, 22f), "Click to travel", UiTheme.TooltipInfo, UiTheme.Energy);
         }
 
         // A nice-numbered reference bar in the map's lower-left corner.
         private void DrawScaleBar(Vector2 size)
         {
-            float unitsPerMeter = _map.MetersPerUnit(_mapRect);
+            float metersPerUnit = _map.MetersPerUnit(_mapRect);
             float[] steps = { 50f, 100f, 200f, 250f, 500f, 1000f, 2000f, 2500f, 5000f, 10000f };
             // If even 50 m is longer than 130 pixels, the bar still shows 50 m and draws it
             // longer.
@@ -712,20 +712,20 @@ namespace MasterPortal
                 // The steps are ascending, so the last one that passes is the largest. For
                 // example, at 10 m per pixel, 1000 m is 100 pixels and fits, while 2000 m would be
                 // 200 and doesn't.
-                if (step / unitsPerMeter <= 130f)
+                if (step / metersPerUnit <= 130f)
                 {
                     meters = step;
                 }
             }
 
-            float length = meters / unitsPerMeter;
+            float length = meters / metersPerUnit;
             float x = 16f;
             float y = size.y - 20f;
             UiTheme.Fill(new Rect(x - 8f, y - Pad, length + 16f, 34f), new Color(0f, 0f, 0f, 0.35f), 6f);
             UiTheme.Fill(new Rect(x, y, length, 2f), UiTheme.Text);
             UiTheme.Fill(new Rect(x, y - 5f, 2f, 7f), UiTheme.Text);
             UiTheme.Fill(new Rect(x + length - 2f, y - 5f, 2f, 7f), UiTheme.Text);
-            UiTheme.Shadowed(new Rect(x, y - 21f, length, MarkerHitRadius), FormatDistance(meters), UiTheme.CardInfo, UiTheme.Text);
+            UiTheme.Shadowed(new Rect(x, y - 21f, length, 18f), FormatDistance(meters), UiTheme.CardInfo, UiTheme.Text);
         }
 
         private void DrawMapButtons()
@@ -772,7 +772,7 @@ namespace MasterPortal
             // The banner's width is capped at the map width minus 40, so a long network name can't
             // push it off the map.
             float width = Mathf.Min(UiTheme.Width(UiTheme.CardInfo, message) + 40f, _mapRect.width - 40f);
-            Rect rect = new Rect(_mapRect.center.x - width / 2f, _mapRect.y + MarkerHitRadius, width, 34f);
+            Rect rect = new Rect(_mapRect.center.x - width / 2f, _mapRect.y + 18f, width, 34f);
             UiTheme.Fill(rect, new Color(0.07f, 0.064f, 0.058f, 0.9f), 17f);
             UiTheme.Outline(rect, UiTheme.Alpha(UiTheme.Gold, 0.4f), radius: 17f);
             UiTheme.DrawLabel(rect, message, UiTheme.CenteredInfo, UiTheme.Text);
@@ -787,7 +787,7 @@ namespace MasterPortal
                 rect = new Rect(rect.x + 12f, rect.y + 10f, rect.width - 24f, rect.height - 20f);
             }
 
-            UiTheme.DrawLabel(new Rect(rect.x + 2f, rect.y - 2f, rect.width, Pad), "DESTINATIONS", UiTheme.Overline, UiTheme.Muted);
+            UiTheme.DrawLabel(new Rect(rect.x + 2f, rect.y - 2f, rect.width, 22f), "DESTINATIONS", UiTheme.Overline, UiTheme.Muted);
             Rect viewport = new Rect(rect.x, rect.y + 28f, rect.width, rect.height - 28f);
 
             if (_items.Count == 0)

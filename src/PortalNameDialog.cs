@@ -117,8 +117,8 @@ internal sealed class PortalNameDialog : MonoBehaviour
         GUILayout.Label("Enter saves, Esc cancels", UiTheme.Hint);
         GUILayout.FlexibleSpace();
         // Only one of the two buttons can act per event, so Cancel and Save never both run.
-        if (GUILayout.Button("Cancel", UiTheme.Row, GUILayout.Width(110f), GUILayout.Height(34f))) Close();
-        else if (GUILayout.Button("Save", UiTheme.Row, GUILayout.Width(110f), GUILayout.Height(34f))) Save();
+        if (GUILayout.Button("Cancel", UiTheme.Row, GUILayout.Width(110f), GUILayout.Height(UiTheme.RowHeight))) Close();
+        else if (GUILayout.Button("Save", UiTheme.Row, GUILayout.Width(110f), GUILayout.Height(UiTheme.RowHeight))) Save();
         GUILayout.EndHorizontal();
         GUILayout.EndArea();
         GUI.matrix = matrix;
