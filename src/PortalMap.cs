@@ -101,8 +101,8 @@ namespace MasterPortal
         private Rect UvRect(Rect rect)
         {
             // Width in map units follows the window shape, so only the height equals the span.
-            var aspect = (_span * rect.width) / Mathf.Max(1f, rect.height);
-            return new Rect(_center.x - aspect / 2, _center.y - _span / 2, aspect, _span);
+            var width = (_span * rect.width) / Mathf.Max(1f, rect.height);
+            return new Rect(_center.x - width / 2, _center.y - _span / 2, width, _span);
         }
 
         private static Vector2 WorldToUv(Vector3 p)
