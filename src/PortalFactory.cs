@@ -159,15 +159,15 @@ namespace MasterPortal
             // of (0, 0.5, 1) then gives scale 1.4 and a result of (0, 0.7, 1.4).
             float intensity = Mathf.Min(
                 MaxRuneIntensity, Mathf.Max(original.r, Mathf.Max(original.g, original.b)));
-            float layers = Mathf.Max(target.r, Mathf.Max(target.g, target.b));
+            float targetIntensity = Mathf.Max(target.r, Mathf.Max(target.g, target.b));
             // A black original or target would give a zero or undefined scale, so the original
             // colour is kept.
-            if (intensity <= 0f || layers <= 0f)
+            if (intensity <= 0f || targetIntensity <= 0f)
             {
                 return original;
             }
 
-            float scale = intensity / layers;
+            float scale = intensity / targetIntensity;
             return new Color(target.r * scale, target.g * scale, target.b * scale, original.a);
         }
 
