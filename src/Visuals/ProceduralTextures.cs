@@ -59,7 +59,7 @@ namespace MasterPortal.Visuals
 
 		internal static Pair Flagstone(int seed)
 		{
-			const int cols = 128, rows = 128;
+			const int courseHeight = 128, stoneWidth = 128;
 			float[] height = new float[Size * Size];
 			Color[] albedo = new Color[Size * Size];
 			// Colour of the joints between the stones.
@@ -68,20 +68,20 @@ namespace MasterPortal.Visuals
 			{
 				// Every other 128-texel course is shifted by half a stone (64 texels), so the
 				// joints in neighbouring courses do not line up.
-				int stagger = (y / cols % 2 == 1) ? rows / 2 : 0; // bond the courses
+				int stagger = (y / courseHeight % 2 == 1) ? stoneWidth / 2 : 0; // bond the courses
 				for (int x = 0; x < Size; x++)
 				{
 					int xs = (x + stagger) % Size;
-					int col = xs / rows;
-					int dx = Mathf.Min(xs % rows, rows - 1 - xs % rows);
-					int dy = Mathf.Min(y % cols, cols - 1 - y % cols);
+					int col = xs / stoneWidth;
+					int dx = Mathf.Min(xs % stoneWidth, stoneWidth - 1 - xs % stoneWidth);
+					int dy = Mathf.Min(y % courseHeight, courseHeight - 1 - y % courseHeight);
 					// Texels within 4 of a joint line are pure joint; for example, gap 9 gives t =
 					// 0.5 on the ramp below.
 					int gap = Mathf.Min(dx, dy); // distance to the nearest joint line
 
 					// Each stone gets its own brightness from a hash of its block, while the
 					// facet and patina noise stay continuous across the whole surface.
-					float block = 0.9f + Hash(col, y / cols, seed) * 0.2f;
+					float block = 0.9f + Hash(col, y / courseHeight, seed) * 0.2f;
 					float facet = Fbm(x, y, period: 16, octaves: 3, seed: seed + 3);
 					float patina = Fbm(x, y, period: 4, octaves: 2, seed: seed + 11);
 					Color stone = Color.Lerp(
@@ -185,13 +185,13 @@ namespace MasterPortal.Visuals
 			{
 				for (int x = 0; x < size; x++)
 				{
-					float dir = Fbm(x, y, period: 4, octaves: 4, seed: seed);
+					float fractal = Fbm(x, y, period: 4, octaves: 4, seed: seed);
 					// This peaks at 1 where the fractal value is exactly 0.5 and drops steeply
 					// either side, which turns the mid values into thin veins.
-					float vertex = Mathf.Pow(1f - Mathf.Abs(2f * dir - 1f), 10f);
+					float vein = Mathf.Pow(1f - Mathf.Abs(2f * fractal - 1f), 10f);
 					float ripple = Fbm(x, y, period: 8, octaves: 2, seed: seed + 9);
-					float film = Mathf.Clamp01(0.55f + ripple * 0.15f + vertex * 0.6f);
-					float strength = Mathf.Clamp01(0.4f + ripple * 0.1f + vertex * 0.6f);
+					float film = Mathf.Clamp01(0.55f + ripple * 0.15f + vein * 0.6f);
+					float strength = Mathf.Clamp01(0.4f + ripple * 0.1f + vein * 0.6f);
 					px[y * size + x] = new Color(film, film, film, strength);
 				}
 			}
@@ -235,9 +235,9 @@ namespace MasterPortal.Visuals
 			for (int y = 0; y < height; y++)
 			{
 				// The phase runs from 0 to 2 down the texture, and its fractional part gives two
-				// full pulses. num is 1 at y = 0 and y = 64, and 0 at y = 32 and y = 96.
+				// full pulses. pulse is 1 at y = 0 and y = 64, and 0 at y = 32 and y = 96.
 				float phase = y / (float)height * 2f;
-				float num = pulsed
+				float pulse = pulsed
 					? Mathf.Pow(0.5f + 0.5f * Mathf.Cos((phase - Mathf.Floor(phase)) * 2f * Mathf.PI), 4f)
 					: 0.6f;
 				for (int x = 0; x < width; x++)
@@ -248,11 +248,11 @@ namespace MasterPortal.Visuals
 					// The halo is wider because its divisor is about eight times the core's: at
 					// across = 0.1 the core is about 0.36 and the halo about 0.88.
 					float halo = Mathf.Exp(-across * across / 0.080000006f);
-					float along = Mathf.Clamp01(
-						core * (0.55f + 0.45f * num)
-						+ halo * (0.25f + 0.35f * num));
-					float v = Mathf.Clamp01(core * 0.9f + halo * (0.35f + 0.4f * num));
-					px[y * width + x] = new Color(along, along, along, v);
+					float brightness = Mathf.Clamp01(
+						core * (0.55f + 0.45f * pulse)
+						+ halo * (0.25f + 0.35f * pulse));
+					float v = Mathf.Clamp01(core * 0.9f + halo * (0.35f + 0.4f * pulse));
+					px[y * width + x] = new Color(brightness, brightness, brightness, v);
 				}
 			}
 			return Upload(pulsed ? "masterportal_beam_pulsed" : "masterportal_beam", px, width, height, TextureWrapMode.Repeat);
@@ -388,17 +388,17 @@ namespace MasterPortal.Visuals
 				{
 					// Neighbours wrap around the edges, so the slopes at the borders match the
 					// opposite side and the map stays seamless.
-					float left = height[y * Size + (x + 1) % Size];
-					float right = height[y * Size + (x + Size - 1) % Size];
-					float down = height[((y + 1) % Size) * Size + x];
-					float up = height[((y + Size - 1) % Size) * Size + x];
+					float right = height[y * Size + (x + 1) % Size];
+					float left = height[y * Size + (x + Size - 1) % Size];
+					float up = height[((y + 1) % Size) * Size + x];
+					float down = height[((y + Size - 1) % Size) * Size + x];
 					// Larger strength tilts the normals further for the same height difference; z
 					// stays 1 before normalising, so a flat area encodes as (0.5, 0.5, 1).
-					Vector3 v = new Vector3(-(left - right) * strength, -(down - up) * strength, 1f).normalized;
-					float roughness = v.x * 0.5f + 0.5f;
+					Vector3 v = new Vector3(-(right - left) * strength, -(up - down) * strength, 1f).normalized;
+					float red = v.x * 0.5f + 0.5f;
 					// Each component is remapped from -1..1 to 0..1, and alpha repeats the red
 					// value.
-					normals[y * Size + x] = new Color(roughness, v.y * 0.5f + 0.5f, v.z * 0.5f + 0.5f, roughness);
+					normals[y * Size + x] = new Color(red, v.y * 0.5f + 0.5f, v.z * 0.5f + 0.5f, red);
 				}
 			}
 			n.SetPixels(normals);
