@@ -111,9 +111,9 @@ public class MasterEnergy : EnergyBase
         float flow   = Smooth(Mathf.Clamp01(level * 2f));
         float bubble = Smooth(Mathf.Clamp01(level * 2f - 1f));
 
-        // Flicker stays within FlowSpeed ± 0.1, so 0.8 to 1.0, because the product of the two
-        // sines never leaves -1 to 1.
-        float flicker = FlowSpeed + 0.1f * Mathf.Sin(t * 3.1f) * Mathf.Sin(t * 1.7f);
+        // Flicker stays within 0.9 ± 0.1, so 0.8 to 1.0, because the product of the two sines
+        // never leaves -1 to 1.
+        float flicker = 0.9f + 0.1f * Mathf.Sin(t * 3.1f) * Mathf.Sin(t * 1.7f);
 
         UpdateBeams(flow, flicker, t);
         UpdateOrbs(flow, t);

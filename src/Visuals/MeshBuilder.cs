@@ -76,7 +76,7 @@ internal sealed class MeshBuilder
             // The reference point is mid-thickness between this segment's inner and outer edges.
             // All four faces are wound away from it, so they face outward whatever order the
             // corners come in.
-            Vector3 centre = center + (fromOut + toOut).normalized * ((inner + outer) * 0.5f);
+            Vector3 inside = center + (fromOut + toOut).normalized * ((inner + outer) * 0.5f);
 
             Vector3 innerA = center + fromOut * inner;
             Vector3 innerB = center + toOut * inner;
@@ -85,10 +85,10 @@ internal sealed class MeshBuilder
 
             // The ring's front and back faces plus its outer and inner walls; the ends between
             // segments are left open because the segments join up.
-            QuadPoints(innerA + back, outerA + back, outerB + back, innerB + back, centre);
-            QuadPoints(innerA - back, outerA - back, outerB - back, innerB - back, centre);
-            QuadPoints(outerA - back, outerA + back, outerB + back, outerB - back, centre);
-            QuadPoints(innerA - back, innerA + back, innerB + back, innerB - back, centre);
+            QuadPoints(innerA + back, outerA + back, outerB + back, innerB + back, inside);
+            QuadPoints(innerA - back, outerA - back, outerB - back, innerB - back, inside);
+            QuadPoints(outerA - back, outerA + back, outerB + back, outerB - back, inside);
+            QuadPoints(innerA - back, innerA + back, innerB + back, innerB - back, inside);
         }
     }
 
@@ -103,7 +103,7 @@ internal sealed class MeshBuilder
             Vector3 fromOut = Horizontal(Mathf.PI * 2 * i / segments);
             Vector3 toOut = Horizontal(Mathf.PI * 2 * (i + 1) / segments);
 
-            Vector3 centre = center + (fromOut + toOut).normalized * ((inner + outer) * 0.5f)
+            Vector3 inside = center + (fromOut + toOut).normalized * ((inner + outer) * 0.5f)
                 + Vector3.up * ((bottom + top) * 0.5f);
 
             Vector3 innerA = center + fromOut * inner + Vector3.up * bottom;
@@ -113,9 +113,9 @@ internal sealed class MeshBuilder
             Vector3 height = Vector3.up * (top - bottom);
 
             // There is no bottom face, so the annulus is meant to sit on the ground.
-            QuadPoints(innerA + height, outerA + height, outerB + height, innerB + height, centre);
-            QuadPoints(outerA, outerB, outerB + height, outerA + height, centre);
-            QuadPoints(innerA, innerB, innerB + height, innerA + height, centre);
+            QuadPoints(innerA + height, outerA + height, outerB + height, innerB + height, inside);
+            QuadPoints(outerA, outerB, outerB + height, outerA + height, inside);
+            QuadPoints(innerA, innerB, innerB + height, innerA + height, inside);
         }
     }
 

@@ -171,18 +171,18 @@ public class MinorEnergy : EnergyBase
             float phase = Mathf.Repeat((t * speed) + seed, 1f);   // 0..1 along the rise
             
             // height within the veil, from -outerY to +outerY
-            float rimX = ((phase * 2f) - 1f) * outerY;
-            // Chord half-width of a circle of radius outerY at height rimX; e.g. outerY 1, rimX
+            float height = ((phase * 2f) - 1f) * outerY;
+            // Chord half-width of a circle of radius outerY at that height; e.g. outerY 1, height
             // 0.6 gives 0.8, so motes narrow toward the top and bottom. The Max guards against a
             // tiny negative from rounding.
-            float halfWidth = Mathf.Sqrt(Mathf.Max(0f, outerY * outerY - (rimX * rimX)));
+            float halfWidth = Mathf.Sqrt(Mathf.Max(0f, outerY * outerY - (height * height)));
             
             // seeded horizontal offset of -80% to 80% of the half width at this height
             float jitterX = ((Mathf.Repeat(seed * 7.3f, 1f) * 2f) - 1f) * 0.8f;
             float wobble = Mathf.Sin((t * 1.7f) + i) * 0.08f;
 
             mote.localPosition = m_veil.localPosition
-                                 + new Vector3(((jitterX * halfWidth) + wobble), rimX, 0.05f*Mathf.Sin(i));
+                                 + new Vector3(((jitterX * halfWidth) + wobble), height, 0.05f*Mathf.Sin(i));
             // brightest mid-rise, fading at both ends
             float brightness = Mathf.Sin(phase * Mathf.PI);
             mote.localScale = Vector3.one * (m_moteSize * (0.6f + (0.4f * brightness)));
