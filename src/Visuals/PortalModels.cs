@@ -232,11 +232,11 @@ namespace MasterPortal.Visuals
                 stone.Prism(attachment, legRadius, spread, waist, 8);
                 stone.Frustum(attachment, legRadius, legRadius * 1.4f, waist, upper, 8);
                 stone.Prism(attachment, legRadius * 1.4f, upper, footTop, 8);
-                foreach (float ringHeight in new[] { 0.25f, 0.75f })
+                foreach (float fraction in new[] { 0.25f, 0.75f })
                 {
                     // The bronze bands sit a quarter and three quarters of the way up the shaft,
                     // between spread and waist.
-                    float band = Mathf.Lerp(spread, waist, ringHeight);
+                    float band = Mathf.Lerp(spread, waist, fraction);
 
                     bronze.Annulus(attachment, legRadius - 0.01f, legRadius + 0.04f,
                         band - 0.045f, band + 0.045f, 16);
@@ -247,11 +247,11 @@ namespace MasterPortal.Visuals
                     new Vector3(legRadius * 2.4f, footTop - 0.1f, legRadius * 2.4f), Quaternion.identity);
 
                 // Three bronze prongs holding the crystal.
-                for (int inner = 0; inner < 3; inner++)
+                for (int prong = 0; prong < 3; prong++)
                 {
                     // The prongs point 60, 180 and 300 degrees from the pillar's outward
                     // direction, so one points straight at the centre.
-                    float between = angle + (inner * 120f + 60f) * Mathf.Deg2Rad;
+                    float between = angle + (prong * 120f + 60f) * Mathf.Deg2Rad;
                     Vector3 direction = new Vector3(Mathf.Cos(between), 0f, Mathf.Sin(between));
 
                     bronze.Beam(attachment + direction * (legRadius * 1.2f) + Vector3.up * footTop,
@@ -545,8 +545,8 @@ namespace MasterPortal.Visuals
                     new Vector3(section * 0.5f + 0.02f * (radius / 1.25f),
                         0.05f * (radius / 1.25f), bar * 0.5f + 0.035f * (radius / 1.25f)));
 
-                Vector3 reliefSection = Radial(index * 45f);
-                Vector3 onRing = center + reliefSection * inner;
+                Vector3 runeAxis = Radial(index * 45f);
+                Vector3 onRing = center + runeAxis * inner;
 
                 // Runes only on the upper part of the ring.
                 if (onRing.y < 0.12f + 0.5f * (radius / 1.25f))
@@ -566,7 +566,7 @@ namespace MasterPortal.Visuals
                 {
                     Vector3 normal = Vector3.forward * face;
 
-                    Runes.Add(glow, rune, onRing + normal * (bar * 0.5f), reliefSection, normal,
+                    Runes.Add(glow, rune, onRing + normal * (bar * 0.5f), runeAxis, normal,
                         faceHeight);
                 }
             }
@@ -574,11 +574,11 @@ namespace MasterPortal.Visuals
             for (float degrees = 0f; degrees < 360f; degrees += 15f)
             {
                 Vector3 crossAxis = Radial(degrees + 7.5f);
-                Vector3 inOuter = center + crossAxis * inner;
+                Vector3 midSection = center + crossAxis * inner;
 
                 // The segments whose lower edge comes close to the slab get no collider, so
                 // nothing solid rises from the slab at the bottom of the opening.
-                if (inOuter.y - section * 0.5f < 0.12f + 0.25f * (radius / 1.25f))
+                if (midSection.y - section * 0.5f < 0.12f + 0.25f * (radius / 1.25f))
                 {
                     continue;
                 }
@@ -588,12 +588,12 @@ namespace MasterPortal.Visuals
 
                 // The box is centred mid-section. After the rotation its x axis points radially
                 // and its y axis runs along the ring.
-                model.Collider(inOuter, new Vector3(section, length, bar),
+                model.Collider(midSection, new Vector3(section, length, bar),
                     Quaternion.Euler(0f, 0f, degrees + 7.5f));
             }
 
             // Posts bracing the ring on both sides, each on a stone footing.
-            float ribbon = 0.14f * (radius / 1.25f);
+            float postWidth = 0.14f * (radius / 1.25f);
 
             foreach (float side in new[] { -1f, 1f })
             {
@@ -608,14 +608,14 @@ namespace MasterPortal.Visuals
                         0f, front * 0.55f * (radius / 1.25f));
                     Vector3 tip = post + Vector3.up * 0.08f;
 
-                    wood.Beam(tip, end, ribbon, ribbon, Vector3.forward);
+                    wood.Beam(tip, end, postWidth, postWidth, Vector3.forward);
 
                     stone.Box(post + Vector3.up * 0.06f * (radius / 1.25f),
                         new Vector3(0.32f * (radius / 1.25f), 0.16f * (radius / 1.25f), 0.32f * (radius / 1.25f)));
 
                     Vector3 run = end - tip;
                     // The box is stretched along the post's run and turned from world up onto it.
-                    model.Collider((tip + end) * 0.5f, new Vector3(ribbon, run.magnitude, ribbon),
+                    model.Collider((tip + end) * 0.5f, new Vector3(postWidth, run.magnitude, postWidth),
                         Quaternion.FromToRotation(Vector3.up, run));
                 }
 
@@ -867,12 +867,12 @@ namespace MasterPortal.Visuals
             }
 
             // Eight corners of the BoxCollider, seen in the model object's space.
-            Bounds worldish = LocalBounds(clone.transform, trigger.transform,
+            Bounds bounds = LocalBounds(clone.transform, trigger.transform,
                 new Bounds(box.center, box.size));
 
-            opening.Center = worldish.center;
+            opening.Center = bounds.center;
             // The depth of the box is dropped. Only width and height are kept.
-            opening.Size = new Vector2(worldish.size.x, worldish.size.y);
+            opening.Size = new Vector2(bounds.size.x, bounds.size.y);
 
             // Openings narrower than 0.3 or lower than 0.5 count as unmeasurable, and Apply keeps
             // the vanilla model.
