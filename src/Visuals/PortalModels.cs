@@ -398,7 +398,9 @@ namespace MasterPortal.Visuals
                 domeMesh, palette.BubbleFilm, model.RenderLayer);
 
             MeshBuilder ringShape = new MeshBuilder();
-            ringShape.Disc(Vector3.zero, 1.0752689f, 64, 1f);
+            // The rim texture's ring lies at 0.93 of the disc, so this radius puts it on the dome's
+            // outline.
+            ringShape.Disc(Vector3.zero, 1f / 0.93f, 64, 1f);
             Mesh ringMesh = ringShape.Build("master_bubble_rim");
             Created.Add(ringMesh);
             MeshRenderer rimRenderer = AddRenderer(root.transform, "bubble_rim",
@@ -507,7 +509,7 @@ namespace MasterPortal.Visuals
             float outer = radius + section;
             float inner = radius + section * 0.5f;
             // The inside of the ring's bottom sits at 0.15, just above the slab top at 0.12.
-            Vector3 center = anchor + Vector3.up * (0.14999999f + radius);
+            Vector3 center = anchor + Vector3.up * (0.12f + 0.03f + radius);
 
             MeshBuilder wood = model.For(palette.DarkWood);
             MeshBuilder stone = model.For(palette.Stone);

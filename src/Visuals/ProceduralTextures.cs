@@ -244,10 +244,10 @@ namespace MasterPortal.Visuals
 				{
 					float across = (x + 0.5f) / width - 0.5f;
 					// Two-lobe beam profile: a bright narrow core with a wide halo.
-					float core = Mathf.Exp(-across * across / 0.0098f);
-					// The halo is wider because its divisor is about eight times the core's: at
-					// across = 0.1 the core is about 0.36 and the halo about 0.88.
-					float halo = Mathf.Exp(-across * across / 0.080000006f);
+					float core = Mathf.Exp(-across * across / (2f * 0.07f * 0.07f));
+					// Both are Gaussians; the halo's width of 0.2 is about three times the core's 0.07:
+					// at across = 0.1 the core is about 0.36 and the halo about 0.88.
+					float halo = Mathf.Exp(-across * across / (2f * 0.2f * 0.2f));
 					float brightness = Mathf.Clamp01(
 						core * (0.55f + 0.45f * pulse)
 						+ halo * (0.25f + 0.35f * pulse));
